@@ -1,0 +1,17 @@
+using System;
+using System.Windows.Forms;
+
+
+namespace Server
+{
+	static class Program
+	{
+		[STAThread]
+		static void Main()
+		{
+			System.Windows.Forms.Application.EnableVisualStyles();
+			System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
+			System.Windows.Forms.Application.Run(new Server2());
+		}
+	}
+}
