@@ -261,6 +261,7 @@ namespace Server
         {
             Console.WriteLine("收到了:" + AcceptedSocket.ID);
             AcceptedSocket.OnStringDataAccept += AcceptedSocket_OnStringDataAccept; //数据的异步接收
+            AcceptedSocket.OnClosed += AcceptedSocket_OnClosed;
             clients.Add(AcceptedSocket.ID, AcceptedSocket);
             AcceptedSocket.BeginAcceptData(); //开始异步从这个套节字接收字符串数据，并添加到服务器的列表中.
         }
@@ -414,7 +415,7 @@ namespace Server
         private void tsb_Stop_Click(object sender, EventArgs e)
         {
             MethodInvoker mi = new MethodInvoker(StopAll);
-            mi.BeginInvoke(null, null);
+            BeginInvoke(mi);
         }
 
         private void StopAll()
