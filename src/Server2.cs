@@ -427,6 +427,11 @@ namespace Server
                 videos.Values[i].StopPlay();
                 videos.Values[i].RemoveAllClient();
             }
+            for (int i = 0; i < clients.Count; i++)
+            {
+                clients.Values[i].CloseSocket();
+            }
+            clients.Clear();
             listener.OnAccept -= listener_OnAccept;
             listener.Close();
             listener = null;

@@ -516,9 +516,9 @@ namespace Server.TALSARIX
             }
             _hdev = MP4Net_ClientLogin(_dvrIp, _dvrPort, _dvrUid, _dvrPwd, _mac, ref _NetDvrInfo);
             bLoginOk = true;
-            // The login result is compared with the all-ones 32-bit value, which is read here as a
-            // failed login; any other handle counts as success.
-            if (_hdev.ToInt64() == 0xffffffff)
+            // The low 32 bits of the login result are compared with all ones, so -1 reads as a
+            // failed login in a 32- or 64-bit process; any other handle counts as success.
+            if ((uint)_hdev.ToInt64() == 0xffffffff)
             {
                 return false;
             }
@@ -531,7 +531,7 @@ namespace Server.TALSARIX
             bLoginOk = false;
             // Uses the same all-ones failure value as Login, so logout is not sent for a handle
             // that never logged in.
-            if (_hdev.ToInt64() == 0xffffffff)
+            if ((uint)_hdev.ToInt64() == 0xffffffff)
             {
                 return false;
             }
@@ -624,6 +624,12 @@ namespace Server.TALSARIX
                     // Column 3 of the row holds the status text.
                     _ViewItem1.SubItems[3].Text = "工作中.";
                 }
+                else
+                {
+                    // Without capture the stream is closed again, and the request fails.
+                    this.StopPlay();
+                    return false;
+                }
 
                 return true;
             }
@@ -648,6 +654,7 @@ namespace Server.TALSARIX
                     // by its ID key, and the count column is updated.
                     _clients.Values[i].CloseSocket();
                     _clients.Remove(_clients.Values[i].ID);
+                    i--;
                     System.Console.WriteLine(ex.Message);
                     _ViewItem1.SubItems[2].Text = _clients.Count + "";
                 }
@@ -690,8 +697,8 @@ namespace Server.TALSARIX
                 // Capture is stopped before the stream itself is closed, in the opposite order to
                 // StartPlay.
                 MP4Net_ClientStopCapture(_dwStockIntPtr);
-                talsarixReadDataCallBackEx = null;
                 MP4Net_ClientStop(_dwStockIntPtr);
+                talsarixReadDataCallBackEx = null;
                 // Resetting to -1 lets the next StartPlay open a new stream and ends the watcher
                 // loop.
                 _dwStockIntPtr = -1;
