@@ -333,9 +333,9 @@ namespace Server
                     Console.WriteLine(AccepterID);
                     if (clients.ContainsKey(AccepterID))
                     {
-                        var cbty = clients[AccepterID];
+                        var client = clients[AccepterID];
                         clients.Remove(AccepterID);
-                        video.clients.Add(AccepterID, cbty);
+                        video.clients.Add(AccepterID, client);
                     }
                     if (video.StartPlay())
                     {

@@ -25,7 +25,7 @@ namespace Server.TALSARIX
         #region TALSARIX 定义结构/函数
 
         public const int LOGIN_USRNAME_LEN = 32;
-        public const int LOGIN_PASSshort_LEN = 16;
+        public const int LOGIN_PASSWORD_LEN = 16;
         public const int SUPPORT_DDRAW = 1;
         //显卡支持DirectDraw
         public const int SUPPORT_BLT = 2;
@@ -129,7 +129,7 @@ namespace Server.TALSARIX
         /// <summary>
         /// -1 means no open stream; StartPlay treats any value of 0 or more as an open stream.
         /// </summary>
-        int _dwStockIntPtr = -1;
+        int _dwStockHandle = -1;
         Queue m_SendQueue = new Queue();
         #endregion
 
@@ -163,19 +163,19 @@ namespace Server.TALSARIX
         public static extern Int32 MP4Net_ClientStart_Card(ref CLIENT_VIDEOINFO pClientInfo, Int32 nChannelNum_HWCard, ReadDataCallBack x);
 
         [DllImport("hieclient.dll")]
-        public static extern Boolean MP4Net_ClientStop(Int32 StockIntPtr);
+        public static extern Boolean MP4Net_ClientStop(Int32 StockHandle);
 
         [DllImport("hieclient.dll")]
-        public static extern Int32 MP4Net_ClientGetState(Int32 StockIntPtr);
+        public static extern Int32 MP4Net_ClientGetState(Int32 StockHandle);
 
         [DllImport("hieclient.dll")]
-        public static extern bool MP4Net_ClientStartCapture(Int32 StockIntPtr);
+        public static extern bool MP4Net_ClientStartCapture(Int32 StockHandle);
 
         [DllImport("hieclient.dll")]
-        public static extern bool MP4Net_ClientStartCaptureFile(Int32 StockIntPtr, string FileName);
+        public static extern bool MP4Net_ClientStartCaptureFile(Int32 StockHandle, string FileName);
 
         [DllImport("hieclient.dll")]
-        public static extern bool MP4Net_ClientStopCapture(Int32 StockIntPtr);
+        public static extern bool MP4Net_ClientStopCapture(Int32 StockHandle);
 
         [DllImport("hieclient.dll")]
         public static extern Int32 MP4Net_ClientGetServerChannelNum(string m_sIPAddress);
@@ -190,22 +190,22 @@ namespace Server.TALSARIX
         public static extern bool MP4Net_ClientAudioVolume(Int16 wVolume);
 
         [DllImport("hieclient.dll")]
-        public static extern bool MP4Net_ClientAudioStart(Int32 StockIntPtr);
+        public static extern bool MP4Net_ClientAudioStart(Int32 StockHandle);
 
         [DllImport("hieclient.dll")]
         public static extern bool MP4Net_ClientAudioStop();
 
         [DllImport("hieclient.dll")]
-        public static extern bool MP4Net_ClientCommandToServer_IntPtr(Int32 StockIntPtr, string m_sCommand, Int16 m_wLen);
+        public static extern bool MP4Net_ClientCommandToServer_IntPtr(Int32 StockHandle, string m_sCommand, Int16 m_wLen);
 
         [DllImport("hieclient.dll")]
-        public static extern bool MP4Net_ClientSetBufferNum(Int32 StockIntPtr, Int16 wBufNum);
+        public static extern bool MP4Net_ClientSetBufferNum(Int32 StockHandle, Int16 wBufNum);
 
         [DllImport("hieclient.dll")]
         public static extern bool MP4Net_ClientSetNetPort(Int16 dCmdPort, Int16 dMediaPort);
 
         [DllImport("hieclient.dll")]
-        public static extern bool MP4Net_ClientSetPlayDelay(Int32 StockIntPtr, Int16 DelayLen);
+        public static extern bool MP4Net_ClientSetPlayDelay(Int32 StockHandle, Int16 DelayLen);
 
         [DllImport("hieclient.dll")]
         public static extern bool MP4Net_ClientSetWait(uint dEachWaitTime, uint dTryNum);
@@ -214,7 +214,7 @@ namespace Server.TALSARIX
         public static extern bool MP4Net_ClientSetShowMode(uint dwShowType, Color ColorKey);
 
         [DllImport("hieclient.dll")]
-        public static extern bool MP4Net_ClientSetQuality(Int32 StockIntPtr, Int16 wPicQuality);
+        public static extern bool MP4Net_ClientSetQuality(Int32 StockHandle, Int16 wPicQuality);
 
         [DllImport("hieclient.dll")]
         public static extern Int32 MP4Net_ClientIsSupport();
@@ -223,31 +223,31 @@ namespace Server.TALSARIX
         public static extern void MP4Net_ClientReadLastMessage(string m_sIP, string m_sCommand, out Int16 m_wLen);
 
         [DllImport("hieclient.dll")]
-        public static extern void MP4Net_ClienSetThrowBFrame(Int32 nStockIntPtr, Int32 nFrameNum);
+        public static extern void MP4Net_ClienSetThrowBFrame(Int32 nStockHandle, Int32 nFrameNum);
 
         [DllImport("hieclient.dll")]
-        public static extern bool MP4Net_ClienSetBright(Int32 nStockIntPtr,Int32 nBright);
+        public static extern bool MP4Net_ClienSetBright(Int32 nStockHandle,Int32 nBright);
 
         [DllImport("hieclient.dll")]
-        public static extern bool MP4Net_ClienSetContrast(Int32 nStockIntPtr, Int32 nContrast);
+        public static extern bool MP4Net_ClienSetContrast(Int32 nStockHandle, Int32 nContrast);
 
         [DllImport("hieclient.dll")]
-        public static extern bool MP4Net_ClientResume(Int32 nStockIntPtr, IntPtr IntPtr);
+        public static extern bool MP4Net_ClientResume(Int32 nStockHandle, IntPtr hWnd);
 
         [DllImport("hieclient.dll")]
-        public static extern bool MP4Net_ClientSuspend(Int32 nStockIntPtr);
+        public static extern bool MP4Net_ClientSuspend(Int32 nStockHandle);
 
         [DllImport("hieclient.dll")]
-        public static extern bool MP4Net_ClientDisableVideoPlay(Int32 StockIntPtr, bool bDisable);
+        public static extern bool MP4Net_ClientDisableVideoPlay(Int32 StockHandle, bool bDisable);
 
         [DllImport("hieclient.dll")]
-        public static extern bool MP4Net_ClientGetFileHeader(Int32 StockIntPtr, out byte[] HeaderBuf, out Int16 FileHeaderLen);
+        public static extern bool MP4Net_ClientGetFileHeader(Int32 StockHandle, out byte[] HeaderBuf, out Int16 FileHeaderLen);
 
         [DllImport("hieclient.dll")]
-        public static extern bool MP4Net_ClientCapImage(Int32 StockIntPtr, string sImageFileName);
+        public static extern bool MP4Net_ClientCapImage(Int32 StockHandle, string sImageFileName);
 
         [DllImport("hieclient.dll")]
-        public static extern bool MP4Net_ClientRegisterDrawFun(Int32 StockIntPtr, DrawFun x, Int32 nUser);
+        public static extern bool MP4Net_ClientRegisterDrawFun(Int32 StockHandle, DrawFun x, Int32 nUser);
 
         // ------------ 矩阵相关 ------------ 
         [DllImport("hieclient.dll")]
@@ -269,7 +269,7 @@ namespace Server.TALSARIX
         public static extern Int32 MP4Net_ClientMatrixGetDisplayChannelCount();
 
         [DllImport("hieclient.dll")]
-        public static extern Int32 MP4Net_ClientMatrixSetDecVideoOut(Int32 lStockIntPtr, int nPort, bool bOpen, Int32 nDisplayChannel, Int32 nDisplayRegion);
+        public static extern Int32 MP4Net_ClientMatrixSetDecVideoOut(Int32 lStockHandle, int nPort, bool bOpen, Int32 nDisplayChannel, Int32 nDisplayRegion);
 
         [DllImport("hieclient.dll")]
         public static extern Int32 MP4Net_ClientMatrixClearDisplayRegion(Int32 nDisplayChannel, Int32 nRegionCount);
@@ -284,44 +284,44 @@ namespace Server.TALSARIX
         public static extern Int32 MP4Net_ClientMatrixSetDisplayRegionPosition(Int32 nDisplayChannel, Int32 nRegionCount, Int32 nLeft, Int32 nTop);
 
         [DllImport("hieclient.dll")]
-        public static extern Int32 MP4Net_ClientMatrixSetBright(Int32 lStockIntPtr, Int32 degree);
+        public static extern Int32 MP4Net_ClientMatrixSetBright(Int32 lStockHandle, Int32 degree);
 
         [DllImport("hieclient.dll")]
-        public static extern Int32 MP4Net_ClientMatrixSetContrast(Int32 lStockIntPtr, Int32 degree);
+        public static extern Int32 MP4Net_ClientMatrixSetContrast(Int32 lStockHandle, Int32 degree);
 
         [DllImport("hieclient.dll")]
-        public static extern Int32 MP4Net_ClientMatrixPlaySound(Int32 lStockIntPtr, Int32 AudioOutputChannel);
+        public static extern Int32 MP4Net_ClientMatrixPlaySound(Int32 lStockHandle, Int32 AudioOutputChannel);
 
         [DllImport("hieclient.dll")]
-        public static extern Int32 MP4Net_ClientMatrixSetVolume(Int32 lStockIntPtr, Int16 nVolume);
+        public static extern Int32 MP4Net_ClientMatrixSetVolume(Int32 lStockHandle, Int16 nVolume);
 
         [DllImport("hieclient.dll")]
-        public static extern Int32 MP4Net_ClientMatrixGetVolume(Int32 lStockIntPtr);
+        public static extern Int32 MP4Net_ClientMatrixGetVolume(Int32 lStockHandle);
 
         [DllImport("hieclient.dll")]
-        public static extern Int32 MP4Net_ClientMatrixStopSound(Int32 lStockIntPtr);
+        public static extern Int32 MP4Net_ClientMatrixStopSound(Int32 lStockHandle);
 
         [DllImport("hieclient.dll")]
-        public static extern bool MP4Net_ClientMatrixSetPicQuality(Int32 lStockIntPtr, bool bHighQuality);
+        public static extern bool MP4Net_ClientMatrixSetPicQuality(Int32 lStockHandle, bool bHighQuality);
 
         [DllImport("hieclient.dll")]
-        public static extern bool MP4Net_ClientMatrixGetPicQuality(Int32 lStockIntPtr, out bool bHighQuality);
+        public static extern bool MP4Net_ClientMatrixGetPicQuality(Int32 lStockHandle, out bool bHighQuality);
 
         // ------------ 语音对讲 ------------ 
         [DllImport("hieclient.dll")]
         public static extern Int32 MP4Net_ClientStartVoiceCom(ref VoiceComInfo pVoiceComInfo, fVoiceDataCallBack x, uint dwUser);
 
         [DllImport("hieclient.dll")]
-        public static extern bool MP4Net_ClientSetVoiceComClientVolume(Int32 lComIntPtr, Int16 wVolume);
+        public static extern bool MP4Net_ClientSetVoiceComClientVolume(Int32 lComHandle, Int16 wVolume);
 
         [DllImport("hieclient.dll")]
-        public static extern bool MP4Net_ClientStopVoiceCom(Int32 lComIntPtr);
+        public static extern bool MP4Net_ClientStopVoiceCom(Int32 lComHandle);
 
         [DllImport("hieclient.dll")]
-        public static extern bool MP4Net_ClientCapImageEx(Int32 StockIntPtr, string sImageFileName, bool bWaitUntilDone);
+        public static extern bool MP4Net_ClientCapImageEx(Int32 StockHandle, string sImageFileName, bool bWaitUntilDone);
 
         [DllImport("hieclient.dll")]
-        public static extern bool MP4Net_ClientGetNetFlux(Int32 StockIntPtr, out Int32 AverageFlux, out Int32 CurrentFlux);
+        public static extern bool MP4Net_ClientGetNetFlux(Int32 StockHandle, out Int32 AverageFlux, out Int32 CurrentFlux);
 
         // ------------ EX接口 ------------ 
         [DllImport("hieclient.dll")]
@@ -362,10 +362,10 @@ namespace Server.TALSARIX
         public static extern IntPtr MP4Net_ClientUpgrade(IntPtr hdev, string sFileName, Int16 wDeviceDataPort);
 
         [DllImport("hieclient.dll")]
-        public static extern bool MP4Net_ClientCloseUpgradeIntPtr(IntPtr hUpgradeIntPtr);
+        public static extern bool MP4Net_ClientCloseUpgradeIntPtr(IntPtr hUpgradeHandle);
 
         [DllImport("hieclient.dll")]
-        public static extern Int32 MP4Net_ClientGetUpgradeState(IntPtr hUpgradeIntPtr, out uint nprogress);
+        public static extern Int32 MP4Net_ClientGetUpgradeState(IntPtr hUpgradeHandle, out uint nprogress);
 
         [DllImport("hieclient.dll")]
         public static extern IntPtr MP4Net_ClientSerialStart(IntPtr hDev, HY_DVR_SERIALPORT_TYPE iSerialType, uint uPort, int iUsrData, CBF_SerialCom x);
@@ -380,43 +380,43 @@ namespace Server.TALSARIX
         public static extern IntPtr MP4Net_ClientLogFindStart(IntPtr hDev, byte bytSelectMode, byte bytChannel, byte bytMajorType, byte bytMinorType, ref NET_DVR_TIME lpStartTime, ref NET_DVR_TIME lpStopTime);
 
         [DllImport("hieclient.dll")]
-        public static extern Int32 MP4Net_ClientLogFindNext(IntPtr lLogIntPtr, ref DVR_LOG lpLogData);
+        public static extern Int32 MP4Net_ClientLogFindNext(IntPtr lLogHandle, ref DVR_LOG lpLogData);
 
         [DllImport("hieclient.dll")]
-        public static extern bool MP4Net_ClientLogFindStop(IntPtr lLogIntPtr);
+        public static extern bool MP4Net_ClientLogFindStop(IntPtr lLogHandle);
 
         [DllImport("hieclient.dll")]
         public static extern IntPtr MP4Net_ClientFileFindStart(IntPtr hDev, Int32 lChannel, uint dwFileType, ref NET_DVR_TIME lpStartTime, ref NET_DVR_TIME lpStopTime);
 
         [DllImport("hieclient.dll")]
-        public static extern Int32 MP4Net_ClientFileFindNext(IntPtr lFindIntPtr, ref HY_DVR_FIND_DATA lpFindData);
+        public static extern Int32 MP4Net_ClientFileFindNext(IntPtr lFindHandle, ref HY_DVR_FIND_DATA lpFindData);
 
         [DllImport("hieclient.dll")]
-        public static extern bool MP4Net_ClientFileFindClose(IntPtr lFindIntPtr);
+        public static extern bool MP4Net_ClientFileFindClose(IntPtr lFindHandle);
 
         [DllImport("hieclient.dll")]
         public static extern IntPtr MP4Net_ClientGetFileByName(IntPtr hdev, string sDVRFileName, string sSavedFileName);
 
         [DllImport("hieclient.dll")]
-        public static extern bool MP4Net_ClientPlayBackCapture(IntPtr hPlayIntPtr, string sImageFileName, bool bBlock);
+        public static extern bool MP4Net_ClientPlayBackCapture(IntPtr hPlayHandle, string sImageFileName, bool bBlock);
 
         [DllImport("hieclient.dll")]
-        public static extern bool MP4Net_ClientStopGetFile(IntPtr lFileDownloadIntPtr);
+        public static extern bool MP4Net_ClientStopGetFile(IntPtr lFileDownloadHandle);
 
         [DllImport("hieclient.dll")]
-        public static extern Int32 MP4Net_ClientGetDownloadPos(IntPtr lFileDownloadIntPtr);
+        public static extern Int32 MP4Net_ClientGetDownloadPos(IntPtr lFileDownloadHandle);
 
         [DllImport("hieclient.dll")]
-        public static extern IntPtr MP4Net_ClientPlayBackByName(IntPtr hdev, string sPlayBackFileName, IntPtr IntPtr);
+        public static extern IntPtr MP4Net_ClientPlayBackByName(IntPtr hdev, string sPlayBackFileName, IntPtr hWnd);
 
         [DllImport("hieclient.dll")]
-        public static extern bool MP4Net_ClientSetPlayBackCB(IntPtr hPlayIntPtr, CBF_PlayBack cbf_play, uint dwUser);
+        public static extern bool MP4Net_ClientSetPlayBackCB(IntPtr hPlayHandle, CBF_PlayBack cbf_play, uint dwUser);
 
         [DllImport("hieclient.dll")]
-        public static extern bool MP4Net_ClientStopPlayBack(IntPtr hPlayIntPtr);
+        public static extern bool MP4Net_ClientStopPlayBack(IntPtr hPlayHandle);
 
         [DllImport("hieclient.dll")]
-        public static extern bool MP4Net_ClientPlayBackControl(IntPtr hPlayIntPtr, uint dwControlCode, uint dwInValue, out uint lpOutValue);
+        public static extern bool MP4Net_ClientPlayBackControl(IntPtr hPlayHandle, uint dwControlCode, uint dwInValue, out uint lpOutValue);
 
         [DllImport("hieclient.dll")]
         public static extern bool MP4Net_ClientGetRecordState(IntPtr hdev, ref HY_STATEGROUP precordstate);
@@ -542,7 +542,7 @@ namespace Server.TALSARIX
         {
             // The loop runs only while a stream handle is open; StopPlay sets the handle to -1,
             // which ends the loop after its current sleep.
-            while (_dwStockIntPtr != -1)
+            while (_dwStockHandle != -1)
             {
                 // With no viewers left the stream is stopped, so the recorder does not keep
                 // sending video that nobody receives.
@@ -577,7 +577,7 @@ namespace Server.TALSARIX
 
             // A stream that is already open is reused: only the row is refreshed and no second
             // native session is started.
-            if (_dwStockIntPtr >= 0)
+            if (_dwStockHandle >= 0)
             {
                 this._ViewItem1.ImageIndex = 1;
                 _ViewItem1.SubItems[2].Text = _clients.Count + "";
@@ -607,12 +607,12 @@ namespace Server.TALSARIX
             talsarixReadDataCallBackEx = new ReadDataCallBackEx(this.ClientReadDataCallBackEx);
             // A negative handle means the stream failed to start, and -1 stays the value that
             // marks "no stream" for the rest of the class.
-            _dwStockIntPtr = MP4Net_ClientStartExEx(ref lpClientInfo, talsarixReadDataCallBackEx, this._videoChannel);
-            if (_dwStockIntPtr >= 0)
+            _dwStockHandle = MP4Net_ClientStartExEx(ref lpClientInfo, talsarixReadDataCallBackEx, this._videoChannel);
+            if (_dwStockHandle >= 0)
             {
                 // The watcher thread and the "working" status are set up only when capture starts
                 // as well.
-                bool ret = MP4Net_ClientStartCapture(_dwStockIntPtr);
+                bool ret = MP4Net_ClientStartCapture(_dwStockHandle);
                 if (ret == true)
                 {
                     // One watcher thread per open stream; StopPlay aborts it or drops the
@@ -668,7 +668,7 @@ namespace Server.TALSARIX
         /// <summary>
         /// The plain callback has an empty body; the stream is opened with the Ex callback above.
         /// </summary>
-        private void ClientReadDataCallBack(Int32 dwStockIntPtr, byte[] pPacketBuffer, uint nPacketSize, int FrameType)
+        private void ClientReadDataCallBack(Int32 dwStockHandle, byte[] pPacketBuffer, uint nPacketSize, int FrameType)
         {
         }
 
@@ -692,16 +692,16 @@ namespace Server.TALSARIX
                 }
             }
 
-            if (_dwStockIntPtr != -1)
+            if (_dwStockHandle != -1)
             {
                 // Capture is stopped before the stream itself is closed, in the opposite order to
                 // StartPlay.
-                MP4Net_ClientStopCapture(_dwStockIntPtr);
-                MP4Net_ClientStop(_dwStockIntPtr);
+                MP4Net_ClientStopCapture(_dwStockHandle);
+                MP4Net_ClientStop(_dwStockHandle);
                 talsarixReadDataCallBackEx = null;
                 // Resetting to -1 lets the next StartPlay open a new stream and ends the watcher
                 // loop.
-                _dwStockIntPtr = -1;
+                _dwStockHandle = -1;
             }
 
 

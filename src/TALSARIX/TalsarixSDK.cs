@@ -25,7 +25,7 @@ namespace Server.TALSARIX
     /// <summary>
     /// 数据回调: one packet of nPacketSize bytes, marshalled whole.
     /// </summary>
-    public delegate void ReadDataCallBack(Int32 dwStockIntPtr, [MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 2)] byte[] pPacketBuffer, uint nPacketSize, int FrameType);
+    public delegate void ReadDataCallBack(Int32 dwStockHandle, [MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 2)] byte[] pPacketBuffer, uint nPacketSize, int FrameType);
 
     public delegate void ReadDataCallBackEx(Int32 dwStockHandle, [MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 2)] byte[] pPacketBuffer, uint nPacketSize, int FrameType, Int32 dwUserData);
 
