@@ -612,8 +612,7 @@ namespace Server.TALSARIX
             {
                 // The watcher thread and the "working" status are set up only when capture starts
                 // as well.
-                bool ret = MP4Net_ClientStartCapture(_dwStockHandle);
-                if (ret == true)
+                if (MP4Net_ClientStartCapture(_dwStockHandle))
                 {
                     // One watcher thread per open stream; StopPlay aborts it or drops the
                     // reference to it.
